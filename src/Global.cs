@@ -160,6 +160,7 @@ namespace torreRio
                 }
                 api.response = responseString;
                 api.httpStatus = response.StatusCode.ToString();
+                response.Close();
 
                 Log("callWebService", "END", "Response : " + responseString, DateTime.Now);
 
@@ -192,6 +193,8 @@ namespace torreRio
 
                 api.response = responseString;
                 api.httpStatus= errorResponse == null ? "" : errorResponse.StatusCode.ToString();
+                if (errorResponse != null)
+                    errorResponse.Close();
             }
             catch (Exception ex)
             {

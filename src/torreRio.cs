@@ -85,16 +85,16 @@ namespace torreRio
 
                                 Global.getInstance().setSMSConfigUtilities(tmpSms);
 
-                                List<SysAccount> list = Global.getInstance().getSysAccounts();
+                                List<SysAccount> accounts = Global.getInstance().getSysAccounts();
 
-                                if (list != null && list.Count != 0)
+                                if (accounts != null && accounts.Count != 0)
                                 {
                                     Dictionary<string, string> tmpSysAcct = new Dictionary<string, string>();
                                     // Find returns null when no account description contains
                                     // "IXRIRIO", so .AccountNo throws; the outer catch then logs it
                                     // and falls back to the default delay.
-                                    tmpSysAcct.Add("IXRIRIOAccountNo", list.Find(s => s.Description.ToUpper().Contains("IXRIRIO")).AccountNo);
-                                    tmpSysAcct.Add("IXRIRIODescription", list.Find(s => s.Description.ToUpper().Contains("IXRIRIO")).Description);
+                                    tmpSysAcct.Add("IXRIRIOAccountNo", accounts.Find(s => s.Description.ToUpper().Contains("IXRIRIO")).AccountNo);
+                                    tmpSysAcct.Add("IXRIRIODescription", accounts.Find(s => s.Description.ToUpper().Contains("IXRIRIO")).Description);
 
                                     Global.getInstance().setAccounts(tmpSysAcct);
 

@@ -1,0 +1,32 @@
+using System.Configuration.Install;
+using System.Linq;
+using System.ServiceProcess;
+using Xunit;
+
+namespace torreRio.Tests
+{
+    public class ServiceTests
+    {
+        // Made by the README's command:
+        // printf '%s' 'CY17002001280000001200527600' | openssl enc -aes-256-cbc -pbkdf2 -iter 10000 -md sha256 -salt -pass 'pass:<ACCOUNT_AES_KEY>' -base64 -A
+        private const string EncryptedIban = "U2FsdGVkX18MeP5K/E6+K1HOg3CuUJqqX1Iz4A/yfjkL1EvZ7vtXgnT1J0LhXtax";
+
+        [Fact]
+        public void AesDecryptString_decrypts_openssl_values_and_passes_plain_text_through()
+        {
+            AESEncDecryption aes = new AESEncDecryption();
+            Assert.Equal("CY17002001280000001200527600", aes.AesDecryptString(EncryptedIban, "<ACCOUNT_AES_KEY>"));
+            Assert.Equal(EncryptedIban, aes.AesDecryptString(EncryptedIban, "<PHONE_AES_KEY>"));
+            Assert.Equal("CY17002001280000001200527600", aes.AesDecryptString("CY17002001280000001200527600", "<ACCOUNT_AES_KEY>"));
+        }
+
+        [Fact]
+        public void ProjectInstaller_installs_the_service_under_its_own_name()
+        {
+            ServiceInstaller installer = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single();
+            ServiceProcessInstaller process = new ProjectInstaller().Installers.OfType<ServiceProcessInstaller>().Single();
+            Assert.Equal(new torreRio().ServiceName, installer.ServiceName);
+            Assert.Equal(ServiceAccount.LocalSystem, process.Account);
+        }
+    }
+}
