@@ -9,7 +9,7 @@ namespace torreRio.Tests
     {
         // Made by the README's command:
         // printf '%s' 'CY17002001280000001200527600' | openssl enc -aes-256-cbc -pbkdf2 -iter 10000 -md sha256 -salt -pass 'pass:<ACCOUNT_AES_KEY>' -base64 -A
-        private const string EncryptedIban = "U2FsdGVkX18MeP5K/E6+K1HOg3CuUJqqX1Iz4A/yfjkL1EvZ7vtXgnT1J0LhXtax";
+        private const string EncryptedIban = StandIns.EncryptedIban;
 
         [Fact]
         public void AesDecryptString_decrypts_openssl_values_and_passes_plain_text_through()
