@@ -2450,12 +2450,12 @@ namespace torreRio
                 ExpApiText = ExpApiText.Replace("ΤΘ", "TTH");
                 ExpApiText = ExpApiText.Replace("Α", "A");
                 ExpApiText = ExpApiText.Replace("Β", "V");
-                ExpApiText = ExpApiText.Replace("Φ", "G");
+                ExpApiText = ExpApiText.Replace("Γ", "G");
                 ExpApiText = ExpApiText.Replace("Δ", "D");
                 ExpApiText = ExpApiText.Replace("Ε", "E");
                 ExpApiText = ExpApiText.Replace("Ζ", "Z");
                 ExpApiText = ExpApiText.Replace("Η", "I");
-                ExpApiText = ExpApiText.Replace("Θ", "Z");
+                ExpApiText = ExpApiText.Replace("Θ", "TH");
                 ExpApiText = ExpApiText.Replace("Ι", "I");
                 ExpApiText = ExpApiText.Replace("Κ", "K");
                 ExpApiText = ExpApiText.Replace("Λ", "L");
