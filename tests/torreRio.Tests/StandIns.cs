@@ -58,6 +58,7 @@ namespace torreRio.Tests
         {
             SqlConnection.ClearAllPools();
             foreach (string file in Directory.GetFiles(dataFolder, "*.sqlite")) File.Delete(file);
+            foreach (string file in Mails()) File.Delete(file);
             Bank.Calls.Clear();
             Bank.InitiateBodies.Clear();
             ProductionBank.Calls.Clear();
@@ -111,10 +112,11 @@ namespace torreRio.Tests
             Execute(Main, "insert into External_Transfer (TUN, BankName, BIC, ReasonForTransfer) values (@tun, @bank, 'ASTRCY2N', @reason)", tranSimId.ToString(), bankName, reason);
         }
 
+        /// <summary>The files of the messages the mail stand-in saved.</summary>
         public string[] Mails()
         {
             string folder = Path.Combine(Maildir, "new");
-            return Directory.Exists(folder) ? Directory.GetFiles(folder).Select(File.ReadAllText).ToArray() : new string[0];
+            return Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
         }
 
         private static SqlConnection Open(string database)
