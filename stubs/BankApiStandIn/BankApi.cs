@@ -150,11 +150,15 @@ namespace BankApiStandIn
         private object Initiate(string body, out int status)
         {
             Dictionary<string, object> payment;
-            try { payment = json.Deserialize<Dictionary<string, object>>(body); }
+            decimal amount;
+            try
+            {
+                payment = json.Deserialize<Dictionary<string, object>>(body);
+                amount = payment.ContainsKey("InstructedAmount") ? Convert.ToDecimal(payment["InstructedAmount"], CultureInfo.InvariantCulture) : 0;
+            }
             catch (Exception) { return Refusal(400, "1000", "Body is not a JSON payment request", out status); }
 
             Dictionary<string, object> beneficiary = payment.ContainsKey("BeneficiaryDetails") ? payment["BeneficiaryDetails"] as Dictionary<string, object> : null;
-            decimal amount = payment.ContainsKey("InstructedAmount") ? Convert.ToDecimal(payment["InstructedAmount"], CultureInfo.InvariantCulture) : 0;
             string error = string.IsNullOrEmpty(Text(payment, "PaymentIBAN")) ? "PaymentIBAN is missing"
                 : beneficiary == null || string.IsNullOrEmpty(Text(beneficiary, "BeneficiaryIBAN")) ? "BeneficiaryIBAN is missing"
                 : string.IsNullOrEmpty(Text(beneficiary, "BeneficiaryBankBIC")) ? "BeneficiaryBankBIC is missing"

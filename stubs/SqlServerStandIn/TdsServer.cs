@@ -58,32 +58,41 @@ namespace SqlServerStandIn
                     while ((message = ReadMessage(stream, out type)) != null)
                     {
                         TokenWriter w = new TokenWriter();
-                        switch (type)
+                        try
                         {
-                            case 0x12: WritePreLogin(w); break;
-                            case 0x10:
-                                string database = Utf16(message, BitConverter.ToUInt16(message, 68), BitConverter.ToUInt16(message, 70));
-                                try
-                                {
-                                    session = backend.Open(database);
-                                    WriteLoginAck(w, database);
-                                }
-                                catch (Exception ex)
-                                {
-                                    w.Error(4060, "Cannot open database \"" + database + "\" requested by the login. " + ex.Message);
+                            switch (type)
+                            {
+                                case 0x12: WritePreLogin(w); break;
+                                case 0x10:
+                                    string database = Utf16(message, BitConverter.ToUInt16(message, 68), BitConverter.ToUInt16(message, 70));
+                                    try
+                                    {
+                                        session = backend.Open(database);
+                                        WriteLoginAck(w, database);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        w.Error(4060, "Cannot open database \"" + database + "\" requested by the login. " + ex.Message);
+                                        w.Done(0xFD, 0x02, 0, 0);
+                                    }
+                                    break;
+                                case 0x01:
+                                    int start = BitConverter.ToInt32(message, 0);
+                                    WriteResults(w, session.Execute(Utf16(message, start, (message.Length - start) / 2), new Dictionary<string, object>()), false);
+                                    break;
+                                case 0x03: WriteRpc(w, session, message); break;
+                                case 0x06: w.Done(0xFD, 0x20, 0, 0); break;
+                                default:
+                                    w.Error(50000, "TDS message type " + type + " is not supported by the stand-in");
                                     w.Done(0xFD, 0x02, 0, 0);
-                                }
-                                break;
-                            case 0x01:
-                                int start = BitConverter.ToInt32(message, 0);
-                                WriteResults(w, session.Execute(Utf16(message, start, (message.Length - start) / 2), new Dictionary<string, object>()), false);
-                                break;
-                            case 0x03: WriteRpc(w, session, message); break;
-                            case 0x06: w.Done(0xFD, 0x20, 0, 0); break;
-                            default:
-                                w.Error(50000, "TDS message type " + type + " is not supported by the stand-in");
-                                w.Done(0xFD, 0x02, 0, 0);
-                                break;
+                                    break;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            w = new TokenWriter();
+                            w.Error(50000, ex.Message);
+                            w.Done(0xFD, 0x02, 0, 0);
                         }
                         Send(stream, w.ToArray());
                     }

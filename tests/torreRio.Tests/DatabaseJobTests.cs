@@ -16,11 +16,6 @@ namespace torreRio.Tests
             standIns.Reset();
         }
 
-        private static void Tick()
-        {
-            new torreRio().WorkProcess(null, null);
-        }
-
         private static string Status(string srvName)
         {
             return (string)StandIns.Scalar(StandIns.Main, "select srv_status from TrsfExec_SrvDetails where srv_name = @name", srvName);
@@ -61,7 +56,7 @@ namespace torreRio.Tests
         [Fact]
         public void A_tick_reads_the_whole_settings_chain_and_a_missing_piece_falls_back_to_the_default_delay()
         {
-            Tick();
+            StandIns.Tick();
 
             foreach (string step in new[] { "getTrsfExecConfig", "checkSrvMaintenanceAndProcess", "getSysConfig", "getSMSConfig", "getSysAccounts", "isServiceOnProduction", "getAppUtilities", "getTransfersHistory" })
                 Assert.Single(StandIns.Logged(step, "END"));
@@ -69,7 +64,7 @@ namespace torreRio.Tests
             Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd"), (string)StandIns.Scalar(StandIns.Main, "select srv_dateProcessed from TrsfExec_SrvDetails where srv_name = 'torreRio_1'"));
 
             StandIns.Execute(StandIns.Main, "delete from SysConfig");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal(new[] { "Couldn't get sys config from DB" }, StandIns.Logged("PROCESS", "ERROR"));
             Assert.Equal("isProcesSON = True NEXT TICK = 2 IN 3600000 ms", StandIns.Logged("PROCESS", "OUT").Last());
@@ -80,7 +75,7 @@ namespace torreRio.Tests
         public void An_account_list_without_IXRIRIO_aborts_the_tick_on_the_default_delay()
         {
             StandIns.Execute(StandIns.Main, "update SysAccounts set Description = 'settlement account'");
-            Tick();
+            StandIns.Tick();
 
             Assert.StartsWith("Exception Message : ", StandIns.Logged("PROCESS", "ERROR").Single());
             Assert.Empty(StandIns.Logged("isServiceOnProduction", "START"));
@@ -91,7 +86,7 @@ namespace torreRio.Tests
         public void An_OFF_instance_stamps_its_date_and_processes_nothing()
         {
             StandIns.Execute(StandIns.Main, "update TrsfExec_SrvDetails set srv_status = 'OFF'");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal("isProcesSON = False NEXT TICK = 2 IN 1800000 ms", StandIns.Logged("PROCESS", "OUT").Single());
             Assert.Empty(StandIns.Logged("getSysConfig", "START"));
@@ -103,7 +98,7 @@ namespace torreRio.Tests
         {
             StandIns.Execute(StandIns.Main, "update TrsfExec_SrvDetails set srv_status = 'OFF', priority = 2 where srv_name = 'torreRio_1'");
             AddStaleInstance("ON");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal("OFF", Status("torreRio_0"));
             Assert.Equal("ON", Status("torreRio_1"));
@@ -119,7 +114,7 @@ namespace torreRio.Tests
             StandIns.Execute(StandIns.Main, "update TrsfExec_Config set srv_autoSwitch = 0");
             StandIns.Execute(StandIns.Main, "update TrsfExec_SrvDetails set srv_status = 'OFF', priority = 2 where srv_name = 'torreRio_1'");
             AddStaleInstance("ON");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal("ON", Status("torreRio_0"));
             Assert.Equal("OFF", Status("torreRio_1"));

@@ -17,11 +17,6 @@ namespace torreRio.Tests
             standIns.Reset();
         }
 
-        private static void Tick()
-        {
-            new torreRio().WorkProcess(null, null);
-        }
-
         private static object IsSent(long tranSimId)
         {
             return StandIns.Scalar(StandIns.Main, "select isSent from External_Transfer where TUN = @tun", tranSimId.ToString());
@@ -31,7 +26,7 @@ namespace torreRio.Tests
         public void An_ASTRO_transfer_is_paid_end_to_end_with_Greek_names_transliterated_and_the_token_reused()
         {
             StandIns.AddTransfer(5001, "ΘΕΟΔΩΡΟΣ ΦΩΤΙΟΥ", "ASTRO ΤΡΑΠΕΖΑ", 25.50m, "Ενοίκιο");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal(true, IsSent(5001));
             object[] payment = StandIns.Query(StandIns.Main, "select MapToTrans, PaymentStatus, TotalAmount, TransactionDetails from External_Payments").Single();
@@ -57,7 +52,7 @@ namespace torreRio.Tests
             // The next tick, with no token in memory, takes the stored one.
             Global.getInstance().APIToken = null;
             StandIns.AddTransfer(5002, "MARIA", "ASTRO BANK", 10m, "");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal(true, IsSent(5002));
             Assert.Single(standIns.Bank.Calls, c => c.EndsWith("/oauth2/token"));
@@ -71,7 +66,7 @@ namespace torreRio.Tests
             StandIns.Execute(StandIns.Main, "update TrsfExec_Config set scheduledTime = '-1'");
             StandIns.AddTransfer(5001, "MARIA", "ASTRO BANK", 10m, "Rent");
             StandIns.AddTransfer(5002, "NIKOS", "PIRAEUS BANK", 20m, "Rent");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal(true, IsSent(5001));
             Assert.Equal(false, IsSent(5002));
@@ -83,7 +78,7 @@ namespace torreRio.Tests
         public void A_payment_the_bank_refuses_is_notified_left_unsent_and_holds_back_the_mail()
         {
             StandIns.AddTransfer(5001, "MARIA", "ASTRO BANK", 0m, "Rent");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal(false, IsSent(5001));
             Assert.Equal(new object[] { "Standing Order", "Payment Initiation Empty response" },
@@ -101,7 +96,7 @@ namespace torreRio.Tests
             foreach (string[] setting in new[] { new[] { "client_id", "prod-client" }, new[] { "client_secret", "prod-secret" }, new[] { "username", "prod-user" }, new[] { "password", "prod-password" } })
                 StandIns.Execute(StandIns.Main, "update Utilities set utilityValue = @value where utilityKey = @key and isProduction = 1", setting[1], setting[0]);
             StandIns.AddTransfer(5001, "MARIA", "ASTRO BANK", 10m, "Rent");
-            Tick();
+            StandIns.Tick();
 
             Assert.Equal(true, IsSent(5001));
             Assert.Equal(3, standIns.ProductionBank.Calls.Count);

@@ -70,6 +70,12 @@ namespace torreRio.Tests
             Global.getInstance().APIToken = null;
         }
 
+        /// <summary>One tick of the service, as its timer runs it.</summary>
+        public static void Tick()
+        {
+            new torreRio().WorkProcess(null, null);
+        }
+
         public static int Execute(string database, string sql, params object[] values)
         {
             using (SqlConnection connection = Open(database))
