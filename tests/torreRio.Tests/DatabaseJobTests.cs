@@ -72,7 +72,7 @@ namespace torreRio.Tests
         }
 
         [Fact]
-        public void An_account_list_without_IXRIRIO_aborts_the_tick_on_the_default_delay()
+        public void An_account_list_without_IXRIRIO_aborts_the_tick_before_the_production_flag()
         {
             StandIns.Execute(StandIns.Main, "update SysAccounts set Description = 'settlement account'");
             StandIns.Tick();
