@@ -17,7 +17,6 @@ namespace SqlServerStandIn
             {
                 case 0x26: // INTN
                 case 0x68: // BITN
-                case 0x6D: // FLTN
                 case 0x6F: // DATETIMN
                     {
                         p++;
@@ -26,11 +25,8 @@ namespace SqlServerStandIn
                         p += length;
                         if (length == 0) return DBNull.Value;
                         if (type == 0x68) return m[at] != 0;
-                        if (type == 0x6D) return length == 4 ? BitConverter.ToSingle(m, at) : BitConverter.ToDouble(m, at);
-                        if (type == 0x6F)
-                            return length == 4
-                                ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(m, at)).AddMinutes(BitConverter.ToUInt16(m, at + 2))
-                                : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, at + 4) * 10 / 3.0));
+                        if (type == 0x6F) // days since 1900-01-01, then 1/300 s since midnight
+                            return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, at + 4) * 10 / 3.0));
                         switch (length)
                         {
                             case 1: return (int)m[at];
@@ -40,7 +36,7 @@ namespace SqlServerStandIn
                         }
                     }
                 case 0x6A: // DECIMALN
-                case 0x6C: // NUMERICN
+                case 0x6C: // NUMERICN, as SqlClient sends a decimal
                     {
                         p += 2;
                         byte scale = m[p++];
@@ -53,22 +49,11 @@ namespace SqlServerStandIn
                         return new decimal(BitConverter.ToInt32(magnitude, 0), BitConverter.ToInt32(magnitude, 4), BitConverter.ToInt32(magnitude, 8), m[at] == 0, scale);
                     }
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
-                case 0xA7: // VARCHAR
-                case 0xAF: // CHAR
                     {
                         ushort max = BitConverter.ToUInt16(m, p);
                         p += 2 + 5; // collation
                         byte[] bytes = max == 0xFFFF ? ReadPlp(m, ref p) : ReadShortLength(m, ref p);
-                        if (bytes == null) return DBNull.Value;
-                        return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(28591).GetString(bytes);
-                    }
-                case 0xA5: // BIGVARBINARY
-                    {
-                        ushort max = BitConverter.ToUInt16(m, p);
-                        p += 2;
-                        object bytes = max == 0xFFFF ? ReadPlp(m, ref p) : ReadShortLength(m, ref p);
-                        return bytes ?? DBNull.Value;
+                        return bytes == null ? (object)DBNull.Value : Encoding.Unicode.GetString(bytes);
                     }
                 default:
                     throw new NotSupportedException("TDS type 0x" + type.ToString("X2") + " is not supported by the stand-in");
