@@ -7,16 +7,12 @@ namespace torreRio.Tests
 {
     public class ServiceTests
     {
-        // Made by the README's command:
-        // printf '%s' 'CY17002001280000001200527600' | openssl enc -aes-256-cbc -pbkdf2 -iter 10000 -md sha256 -salt -pass 'pass:<ACCOUNT_AES_KEY>' -base64 -A
-        private const string EncryptedIban = StandIns.EncryptedIban;
-
         [Fact]
         public void AesDecryptString_decrypts_openssl_values_and_passes_plain_text_through()
         {
             AESEncDecryption aes = new AESEncDecryption();
-            Assert.Equal("CY17002001280000001200527600", aes.AesDecryptString(EncryptedIban, "<ACCOUNT_AES_KEY>"));
-            Assert.Equal(EncryptedIban, aes.AesDecryptString(EncryptedIban, "<PHONE_AES_KEY>"));
+            Assert.Equal("CY17002001280000001200527600", aes.AesDecryptString(StandIns.EncryptedIban, "<ACCOUNT_AES_KEY>"));
+            Assert.Equal(StandIns.EncryptedIban, aes.AesDecryptString(StandIns.EncryptedIban, "<PHONE_AES_KEY>"));
             Assert.Equal("CY17002001280000001200527600", aes.AesDecryptString("CY17002001280000001200527600", "<ACCOUNT_AES_KEY>"));
         }
 

@@ -20,7 +20,8 @@ namespace torreRio.Tests
     {
         public const int SqlPort = 14330, BankPort = 18085, ProductionBankPort = 18086, MailPort = 18025;
         public const string Main = "TrsfExecution", Logs = "Logs";
-        // 'CY17002001280000001200527600', made by the README's openssl command under <ACCOUNT_AES_KEY>.
+        // 'CY17002001280000001200527600', made by the README's openssl command under <ACCOUNT_AES_KEY>:
+        // printf '%s' 'CY17002001280000001200527600' | openssl enc -aes-256-cbc -pbkdf2 -iter 10000 -md sha256 -salt -pass 'pass:<ACCOUNT_AES_KEY>' -base64 -A
         public const string EncryptedIban = "U2FsdGVkX18MeP5K/E6+K1HOg3CuUJqqX1Iz4A/yfjkL1EvZ7vtXgnT1J0LhXtax";
 
         public readonly BankApi Bank = new BankApi();
