@@ -199,6 +199,7 @@ namespace torreRio
             catch (Exception ex)
             {
                 Log("callWebService", "ERROR", "Exception message : " + ex.Message, DateTime.Now);
+                api.response = "Exception Error Message : " + ex.Message;
             }
         }
 
@@ -438,7 +439,7 @@ namespace torreRio
             string finalBody = "";
             foreach(var kvp in body)
             {
-                finalBody += kvp.Key +"=" + kvp.Value +"&";
+                finalBody += WebUtility.UrlEncode(kvp.Key) +"=" + WebUtility.UrlEncode(kvp.Value) +"&";
             }
             return finalBody.Substring(0, finalBody.Length - 1);
         }
@@ -485,8 +486,12 @@ namespace torreRio
                 command.Parameters.AddWithValue("@methodType", string.IsNullOrEmpty(APIrequest.methodType) ? "" : APIrequest.methodType);
                 command.Parameters.AddWithValue("@URL", string.IsNullOrEmpty(APIrequest.URL) ? "" : APIrequest.URL);
                 command.Parameters.AddWithValue("@contentType", string.IsNullOrEmpty(APIrequest.contentType) ? "" : APIrequest.contentType);
-                command.Parameters.AddWithValue("@body", string.IsNullOrEmpty(APIrequest.body) ? "" : APIrequest.body);
-                command.Parameters.AddWithValue("@headers", string.IsNullOrEmpty(serializeToJSON(APIrequest.headers)) ? "" : serializeToJSON(APIrequest.headers));
+                // The token request's form body holds the credentials and the Authorization header the
+                // bearer token: both are masked, as serializeRequestForLog masks them.
+                Dictionary<string, string> logHeaders = APIrequest.headers == null ? null : new Dictionary<string, string>(APIrequest.headers);
+                if (logHeaders != null && logHeaders.ContainsKey("Authorization")) logHeaders["Authorization"] = "***";
+                command.Parameters.AddWithValue("@body", string.IsNullOrEmpty(APIrequest.body) ? "" : APIrequest.contentType == URLEncodedContent ? "***" : APIrequest.body);
+                command.Parameters.AddWithValue("@headers", string.IsNullOrEmpty(serializeToJSON(logHeaders)) ? "" : serializeToJSON(logHeaders));
                 command.Parameters.AddWithValue("@response", string.IsNullOrEmpty(APIrequest.response) ? "" : APIrequest.response);
                 command.Parameters.AddWithValue("@requireAuthorization", APIrequest.requireAuthorization);
                 command.Parameters.AddWithValue("@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
@@ -733,7 +738,7 @@ namespace torreRio
                 if (result != 1)
                 {
                     bool appendError = logTextFile(eventName, eventType, description, date);
-                    while(appendError == true)
+                    if (appendError == true)
                     {
                         appendError = logTextFile(eventName, eventType, description, date);
                     }
@@ -744,7 +749,7 @@ namespace torreRio
             {
                 logTextFile("ERROR", "Exception in LogService Function", ex.Message, DateTime.Now);
                 bool appendError = logTextFile(eventName, eventType, description, date);
-                while (appendError == true)
+                if (appendError == true)
                 {
                     appendError = logTextFile(eventName, eventType, description, date);
                 }
@@ -1247,6 +1252,7 @@ namespace torreRio
                                             else
                                             {
                                                 Log("checkSrvMaintenanceAndProcess", "WARNING", "Invalid Priority Sequence - No services with priority between 1 and " + (wsdCurr.priority-1) + " were found and current service priority is not 1 - Current service will be turned ON", DateTime.Now);
+                                                areSPInPastFlow = true;
                                             }
                                         }
 
@@ -2461,7 +2467,7 @@ namespace torreRio
                 ExpApiText = ExpApiText.Replace("Λ", "L");
                 ExpApiText = ExpApiText.Replace("Μ", "M");
                 ExpApiText = ExpApiText.Replace("Ν", "N");
-                ExpApiText = ExpApiText.Replace("Χ", "X");
+                ExpApiText = ExpApiText.Replace("Ξ", "X");
                 ExpApiText = ExpApiText.Replace("Ο", "O");
                 ExpApiText = ExpApiText.Replace("Π", "P");
                 ExpApiText = ExpApiText.Replace("Ρ", "R");
@@ -3190,6 +3196,7 @@ namespace torreRio
                     mailClient.EnableSsl = true;
 
                     mailClient.Send(message);
+                    message.Dispose();
 
                     Res = true;
                 }

@@ -28,29 +28,35 @@ namespace torreRio.Tests
         }
 
         [Fact]
-        public void Log_writes_a_row_and_falls_back_to_the_text_file_beside_the_executable()
+        public void Log_writes_a_row_falls_back_to_the_text_file_beside_the_executable_and_returns_when_neither_can_be_written()
         {
             Global global = Global.getInstance();
             string line = "to the file " + Guid.NewGuid();
             global.Log("TEST", "ROW", "to the database", DateTime.Now);
 
+            DateTime now = DateTime.Now;
+            string file = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "TrsfExec_Logs",
+                now.ToString("yyyy"), now.ToString("MM"), now.ToString("dd"), now.ToString("dd") + ".txt");
             string logs = global.LogConString;
             global.LogConString = "Data Source=127.0.0.1,1;Initial Catalog=Logs;User ID=test;Password=test;Connect Timeout=1";
             try
             {
                 global.Log("TEST", "FILE", line, DateTime.Now);
+                Assert.Contains("eventName : TEST, eventType : FILE, description : \"" + line + "\"", File.ReadAllText(file));
+
+                // A text file that cannot be written either: the line is lost, and Log returns.
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                Assert.True(System.Threading.Tasks.Task.Run(() => global.Log("TEST", "LOST", line, DateTime.Now)).Wait(30000));
             }
             finally
             {
                 global.LogConString = logs;
+                if (Directory.Exists(file)) Directory.Delete(file);
             }
 
             Assert.Equal(new[] { "to the database" }, StandIns.Logged("TEST", "ROW"));
             Assert.Empty(StandIns.Logged("TEST", "FILE"));
-            DateTime now = DateTime.Now;
-            string file = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "TrsfExec_Logs",
-                now.ToString("yyyy"), now.ToString("MM"), now.ToString("dd"), now.ToString("dd") + ".txt");
-            Assert.Contains("eventName : TEST, eventType : FILE, description : \"" + line + "\"", File.ReadAllText(file));
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace torreRio.Tests
         [Fact]
         public void An_ASTRO_transfer_is_paid_end_to_end_with_Greek_names_transliterated_and_the_token_reused()
         {
-            StandIns.AddTransfer(5001, "ΘΕΟΔΩΡΟΣ ΦΩΤΙΟΥ", "ASTRO ΤΡΑΠΕΖΑ", 25.50m, "Ενοίκιο");
+            StandIns.AddTransfer(5001, "ΘΕΟΔΩΡΟΣ ΦΩΤΙΟΥ", "ASTRO ΤΡΑΠΕΖΑ", 25.50m, "Ενοίκιο Ξάνθη");
             StandIns.Tick();
 
             Assert.Equal(true, IsSent(5001));
@@ -37,6 +37,10 @@ namespace torreRio.Tests
             Assert.Equal(new[] { "/oauth2/token OK", "/payments/initiate Created" }, requests.Take(2).Select(r => r[0] + " " + r[1]));
             Assert.Matches("^/payments/P\\d+/submit OK$", requests[2][0] + " " + requests[2][1]);
             Assert.All(requests, r => Assert.StartsWith("{", (string)r[2]));
+            string token = (string)StandIns.Scalar(StandIns.Main, "select access_token from ExPay_API_Tokens");
+            string logged = string.Join(" ", StandIns.Query(StandIns.Logs, "select body, headers from ExPay_API_Requests").SelectMany(r => r));
+            foreach (string secret in new[] { "torrerio-secret", "torrerio-password", token })
+                Assert.DoesNotContain(secret, logged);
             Assert.Equal(1, StandIns.Scalar(StandIns.Main, "select count(*) from ExPay_API_Tokens"));
             Assert.Contains("Subject: Ext Trsf Execution", File.ReadAllText(standIns.Mails().Single()));
             Assert.EndsWith("External Transfers Executed", File.ReadAllText(standIns.Mails().Single()).TrimEnd());
@@ -46,7 +50,7 @@ namespace torreRio.Tests
             Assert.Equal("ASTRO TRAPEZA", beneficiary["BeneficiaryBankName"]);
             Assert.Equal("CY17002001280000001200527600", beneficiary["BeneficiaryIBAN"]);
             Assert.Equal("CY17002001280000001200527600", sent["PaymentIBAN"]);
-            Assert.Equal("ENIKIO-THEODOROS ", sent["DetailsofPayment"]);
+            Assert.Equal("ENIKIO XANTHI-THEODOROS ", sent["DetailsofPayment"]);
             Assert.Equal("", sent["ChargingOption"]);
 
             // The next tick, with no token in memory, takes the stored one.
@@ -93,7 +97,7 @@ namespace torreRio.Tests
         public void With_the_production_flag_on_the_PRODUCTION_settings_are_used()
         {
             StandIns.Execute(StandIns.Main, "update TrsfExec_SrvDetails set isProduction = 1");
-            foreach (string[] setting in new[] { new[] { "client_id", "prod-client" }, new[] { "client_secret", "prod-secret" }, new[] { "username", "prod-user" }, new[] { "password", "prod-password" } })
+            foreach (string[] setting in new[] { new[] { "client_id", "prod-client" }, new[] { "client_secret", "prod&secret=+%" }, new[] { "username", "prod-user" }, new[] { "password", "prod-password" } })
                 StandIns.Execute(StandIns.Main, "update Utilities set utilityValue = @value where utilityKey = @key and isProduction = 1", setting[1], setting[0]);
             StandIns.AddTransfer(5001, "MARIA", "ASTRO BANK", 10m, "Rent");
             StandIns.Tick();

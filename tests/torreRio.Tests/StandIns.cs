@@ -25,7 +25,7 @@ namespace torreRio.Tests
         public const string EncryptedIban = "U2FsdGVkX18MeP5K/E6+K1HOg3CuUJqqX1Iz4A/yfjkL1EvZ7vtXgnT1J0LhXtax";
 
         public readonly BankApi Bank = new BankApi();
-        public readonly BankApi ProductionBank = new BankApi { ClientId = "prod-client", ClientSecret = "prod-secret", Username = "prod-user", Password = "prod-password" };
+        public readonly BankApi ProductionBank = new BankApi { ClientId = "prod-client", ClientSecret = "prod&secret=+%", Username = "prod-user", Password = "prod-password" };
         public readonly string Maildir;
         private readonly string dataFolder;
         private readonly TdsServer sql;
