@@ -17,6 +17,8 @@ namespace torreRio
 
         public int TimerTick;
 
+        private bool stopped;
+
         public torreRio()
         {
             InitializeComponent();
@@ -26,7 +28,7 @@ namespace torreRio
         }
         /// <summary>
         /// Runs on a thread-pool thread from System.Timers.Timer. The timer is disabled at the
-        /// start so a slow run cannot overlap the next tick, and every exit path re-enables it.
+        /// start so a slow run cannot overlap the next tick, and it stays off once the service has stopped.
         /// </summary>
         public void WorkProcess(object sender, ElapsedEventArgs e)
         {
@@ -185,13 +187,15 @@ namespace torreRio
                                                             mailBodySuccess = "";
                                                             string updateIsSent = Global.getInstance().updateExternalTransferStatus(list[i].TranSimID.ToString());
 
-                                                            // A failed isSent update is only logged. The
-                                                            // transfer has already been paid, but it stays
-                                                            // unmarked and may be picked up again on a later
-                                                            // run.
+                                                            // A failed isSent update leaves a paid transfer
+                                                            // unmarked, to be picked up again on a later run:
+                                                            // it is a fault, notified to the back office.
                                                             if (string.IsNullOrEmpty(updateIsSent) || updateIsSent.Trim().ToLower().Equals("false") || updateIsSent.Trim().ToLower().Equals("error"))
                                                             {
                                                                 Global.getInstance().Log("PROCESS", "WARNING", "Failed to update isSent  for transimID : " + list[i].TranSimID + ". Check Why Could not update", DateTime.Now);
+                                                                trscExec = false;
+                                                                fault = true;
+                                                                mailBody = "TransimID  " + list[i].TranSimID + " executed successfully but isSent not updated : mark it sent before the next run pays it again";
                                                             }
 
                                                             mailBodySuccess += "TransimID  " + list[i].TranSimID + " executed successfully. IsSent : " + updateIsSent;
@@ -346,8 +350,9 @@ namespace torreRio
             }
             finally
             {
-                // Guarantees the timer is rearmed even if logging in the catch block throws.
-                Timer.Enabled = true;
+                // Guarantees the timer is rearmed even if logging in the catch block throws, unless
+                // the service stopped during the run.
+                Timer.Enabled = !stopped;
             }
         }
 
@@ -357,14 +362,16 @@ namespace torreRio
             Global.getInstance().Log("START", "START", "initialTimerDelay = " + Global.getInstance().defaultTimerDelay, DateTime.Now);
             // Starting the timer here rather than in the constructor means no tick runs before the
             // service manager reports a start.
+            stopped = false;
             Timer.Enabled = true;
         }
 
         protected override void OnStop()
         {
             Global.getInstance().Log("STOP", "STOP", "Ticks = " + TimerTick, DateTime.Now);
-            // A tick that is already running is not interrupted and will re-enable the timer when
-            // it exits.
+            // A tick that is already running is not interrupted, and leaves the timer off when it
+            // exits.
+            stopped = true;
             Timer.Enabled = false;
         }
 
