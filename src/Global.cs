@@ -149,10 +149,12 @@ namespace torreRio
                 response = request.GetResponse() as HttpWebResponse;
                 readStream = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                 responseString = readStream.ReadToEnd();
+                // The token response holds the bearer token: the logs keep it masked, as the request's form body.
+                string loggedResponse = api.contentType == URLEncodedContent ? "***" : responseString;
                 
                 if ((!string.IsNullOrEmpty(resultOfPushToDB)) && (!resultOfPushToDB.Equals("0")) && (!resultOfPushToDB.Equals("error")))
                 {
-                    updateAPIRequestResponse(responseString, int.Parse(resultOfPushToDB), response.StatusCode.ToString());
+                    updateAPIRequestResponse(loggedResponse, int.Parse(resultOfPushToDB), response.StatusCode.ToString());
                 }
                 else if (isTrace == true)
                 {
@@ -162,7 +164,7 @@ namespace torreRio
                 api.httpStatus = response.StatusCode.ToString();
                 response.Close();
 
-                Log("callWebService", "END", "Response : " + responseString, DateTime.Now);
+                Log("callWebService", "END", "Response : " + loggedResponse, DateTime.Now);
 
             }
             catch (WebException wex)

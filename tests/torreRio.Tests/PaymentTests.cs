@@ -36,9 +36,10 @@ namespace torreRio.Tests
             Assert.Equal(3, requests.Count);
             Assert.Equal(new[] { "/oauth2/token OK", "/payments/initiate Created" }, requests.Take(2).Select(r => r[0] + " " + r[1]));
             Assert.Matches("^/payments/P\\d+/submit OK$", requests[2][0] + " " + requests[2][1]);
-            Assert.All(requests, r => Assert.StartsWith("{", (string)r[2]));
+            Assert.All(requests.Skip(1), r => Assert.StartsWith("{", (string)r[2]));
             string token = (string)StandIns.Scalar(StandIns.Main, "select access_token from ExPay_API_Tokens");
-            string logged = string.Join(" ", StandIns.Query(StandIns.Logs, "select body, headers from ExPay_API_Requests").SelectMany(r => r));
+            string logged = string.Join(" ", StandIns.Query(StandIns.Logs, "select body, headers, response from ExPay_API_Requests").SelectMany(r => r))
+                + string.Join(" ", StandIns.Query(StandIns.Logs, "select description from TrsfExec_Logs where eventName in ('callWebService', 'pushAPIRequestToDB', 'updateAPIRequestResponse')").SelectMany(r => r));
             foreach (string secret in new[] { "torrerio-secret", "torrerio-password", token })
                 Assert.DoesNotContain(secret, logged);
             Assert.Equal(1, StandIns.Scalar(StandIns.Main, "select count(*) from ExPay_API_Tokens"));
