@@ -47,7 +47,9 @@ namespace torreRio.Tests
                 // A text file that cannot be written either: the line is lost, and Log returns.
                 File.Delete(file);
                 Directory.CreateDirectory(file);
-                Assert.True(System.Threading.Tasks.Task.Run(() => global.Log("TEST", "LOST", line, DateTime.Now)).Wait(30000));
+                System.Threading.Thread logging = new System.Threading.Thread(() => global.Log("TEST", "LOST", line, DateTime.Now)) { IsBackground = true };
+                logging.Start();
+                Assert.True(logging.Join(30000));
             }
             finally
             {
