@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Configuration;
-using System.Threading;
 using System.Net.Mail;
 using System.Net;
 using System.IO;
@@ -389,8 +388,8 @@ namespace torreRio
 
                     command.Parameters.Clear();
 
-                    command.Parameters.AddWithValue("@refresh_token_expires_in", (token.refresh_token_expires_in)); 
-                    command.Parameters.AddWithValue("@consented_on", (token.consented_on)); 
+                    command.Parameters.AddWithValue("@refresh_token_expires_in", token.refresh_token_expires_in);
+                    command.Parameters.AddWithValue("@consented_on", token.consented_on);
                     command.Parameters.AddWithValue("@token_type", token.token_type);
                     command.Parameters.AddWithValue("@access_token", token.access_token);
                     command.Parameters.AddWithValue("@expires_in", token.expires_in);
@@ -674,7 +673,7 @@ namespace torreRio
 
         public string getMemberVariables()
         {
-            string m = "\r\n"
+            return "\r\n"
 + "srv_autoSwitch:"+srv_autoSwitch+",\r\n"
 + "mobileNbrsToNotify:"+mobileNbrsToAlert+"\r\n"  
 + "srv_MsTimeDelay:" + srv_MsTimeDelay + ",\r\n"
@@ -702,8 +701,6 @@ namespace torreRio
 + "PRODUCTION_POSTInitiatePayment:" + PRODUCTION_POSTInitiatePayment + ",\r\n"
 + "PRODUCTION_POSTSubmitPayment:" + PRODUCTION_POSTSubmitPayment + ",\r\n"
 + "srv_minutesToNotifyMaintenance:" + srv_minutesToNotifyMaintenance ;
-
-            return m;
         }
         public void Log(string eventName, string eventType, string description, DateTime date)
         {
@@ -771,7 +768,6 @@ namespace torreRio
 
         public bool logTextFile(string eventName, string eventType, string description, DateTime date)
         {
-            bool error;
             try
             {
                 string myPath = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
@@ -787,14 +783,11 @@ namespace torreRio
                 System.IO.StreamWriter m_streamWriter = new System.IO.StreamWriter(fs);
                 m_streamWriter.WriteLine(sb.ToString());
                 m_streamWriter.Close();
-                error = false;
-                return error;
+                return false;
             }
             catch (Exception)
             {
-
-                error = true;
-                return error;
+                return true;
             }
         }
 
@@ -926,8 +919,7 @@ namespace torreRio
 
         public T deserializeJSON<T>(string str)
         {
-            T obj = JSONserializer.Deserialize<T>(str);
-            return obj;
+            return JSONserializer.Deserialize<T>(str);
         }
 
         private string serializeRequestForLog(RestAPIRequest api)
@@ -1169,7 +1161,7 @@ namespace torreRio
 
         private bool doContinueProcess(string status)
         {
-            return (status.Trim().ToUpper().Equals( "ON"));
+            return status.Trim().ToUpper().Equals("ON");
         }
         public bool checkSrvMaintenanceAndProcess()
         {
@@ -1207,8 +1199,7 @@ namespace torreRio
                             if (service.srv_dateProcessed.AddMinutes(srv_minutesToNotifyMaintenance) <= DateTime.Now && service.srv_status.Trim().ToUpper().Equals("ON"))
                             {
 
-                                Predicate<WindowsServiceDescription> p = s => s.srv_name == srvName;
-                                WindowsServiceDescription wsdCurr = services.Find(p);
+                                WindowsServiceDescription wsdCurr = services.Find(s => s.srv_name == srvName);
                                 string cp = "";
                                 if (wsdCurr != null)
                                 {
@@ -1232,12 +1223,10 @@ namespace torreRio
                                     else
                                     {
                                         bool areSPInPastFlow = false;
-                                        Predicate<WindowsServiceDescription> pas;
                                         WindowsServiceDescription wsdNext = null;
                                         for (int i = 1; i < wsdCurr.priority; i++)
                                         {
-                                            pas = s => s.priority == i;
-                                            wsdNext = services.Find(pas);
+                                            wsdNext = services.Find(s => s.priority == i);
 
                                             if (wsdNext != null )
                                             { 
@@ -1403,11 +1392,6 @@ namespace torreRio
                 Log("checkSrvMaintenanceAndProcess", "ERROR", "Is Service On = " + result + " - Exception message : " + ex.Message, DateTime.Now);
 
                 return result;
-            }
-
-            finally
-            {
-
             }
         }
 
@@ -1941,7 +1925,7 @@ namespace torreRio
                 long lLooper;
                 long lMessageLength;
                 lMessageLength = Microsoft.VisualBasic.Strings.Len(strMessage);
-                strUDL = Math.Ceiling(((double)lMessageLength / 153)).ToString();
+                strUDL = Math.Ceiling((double)lMessageLength / 153).ToString();
 
                 if (strMessage.Length >= 153)
                 {
@@ -2397,9 +2381,6 @@ namespace torreRio
                 Log("initiatePayment", "ERROR", "Exception Message : " + ex.Message, DateTime.Now);
 
                 return "error";
-            }
-            finally
-            {
             }
         }
 
@@ -2866,9 +2847,6 @@ namespace torreRio
                 Log("submitPayment", "ERROR", "Exception Message : " + ex.Message, DateTime.Now);
                 return "error";
             }
-            finally
-            {
-            }
         }
 
         public string updatePaymentStatus(String paymentId, string paymentStatus)
@@ -3172,8 +3150,7 @@ namespace torreRio
 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                    System.Net.Mail.MailMessage message = null;
-                    message = new System.Net.Mail.MailMessage(MAIL_FROM, to, subject, body);
+                    System.Net.Mail.MailMessage message = new System.Net.Mail.MailMessage(MAIL_FROM, to, subject, body);
 
 
                     System.IO.FileStream fs = null;
@@ -3193,7 +3170,7 @@ namespace torreRio
 
 
                     System.Net.Mail.SmtpClient mailClient = new System.Net.Mail.SmtpClient(SMTP_IP, SMTP_PORT);
-                    mailClient.Credentials = (ICredentialsByHost)new System.Net.NetworkCredential(MAIL_FROM, SMTP_PASSWORD);
+                    mailClient.Credentials = new System.Net.NetworkCredential(MAIL_FROM, SMTP_PASSWORD);
 
                     mailClient.EnableSsl = true;
 

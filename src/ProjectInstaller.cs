@@ -1,9 +1,6 @@
-using Microsoft.VisualBasic;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration.Install;
 using System.ServiceProcess;
-using System.Data.SqlClient;
 
 namespace torreRio
 {

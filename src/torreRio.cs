@@ -160,7 +160,6 @@ namespace torreRio
                                                 string mailBodySuccess = "";
                                                 int countInterBank = 0;
                                                 bool trscExec = true;
-                                                countInterBank = 0;
 
                                                 for (int i = 0; i < list.Count; i++)
                                                 {
