@@ -1200,16 +1200,16 @@ namespace torreRio
                             {
 
                                 WindowsServiceDescription wsdCurr = services.Find(s => s.srv_name == srvName);
-                                string cp = "";
+                                string switchRes = "";
                                 if (wsdCurr != null)
                                 {
                                     if (wsdCurr.priority == 1)
                                     {
                                         Log("checkSrvMaintenanceAndProcess", "ixriRio_TrsfExec SERVICES STATUS BEFORE SWITCH", serializeToJSON(services), DateTime.Now);
 
-                                        cp = updateService("srv_status", "ON", service.srv_name);
+                                        switchRes = updateService("srv_status", "ON", service.srv_name);
 
-                                        if (cp.Trim().ToLower().Equals("error") || cp.Trim().ToLower().Equals("false"))
+                                        if (switchRes.Trim().ToLower().Equals("error") || switchRes.Trim().ToLower().Equals("false"))
                                         {
                                             Log("checkSrvMaintenanceAndProcess", "ERROR", "Couldnt update STATUS for " + srvName + " and Down Sevice : " + service.srv_name, DateTime.Now);
                                         }
@@ -1222,7 +1222,7 @@ namespace torreRio
                                     }
                                     else
                                     {
-                                        bool areSPInPastFlow = false;
+                                        bool areHigherPrioritiesDown = false;
                                         WindowsServiceDescription wsdNext = null;
                                         for (int i = 1; i < wsdCurr.priority; i++)
                                         {
@@ -1232,26 +1232,26 @@ namespace torreRio
                                             { 
                                                 if (wsdNext.srv_dateProcessed.AddMinutes(srv_minutesToNotifyMaintenance) <= DateTime.Now)
                                                 {
-                                                    areSPInPastFlow = true;
+                                                    areHigherPrioritiesDown = true;
                                                 }
                                                 else
                                                 {
-                                                    areSPInPastFlow = false;
+                                                    areHigherPrioritiesDown = false;
                                                     break;
                                                 }
                                             }
                                             else
                                             {
                                                 Log("checkSrvMaintenanceAndProcess", "WARNING", "Invalid Priority Sequence - No services with priority between 1 and " + (wsdCurr.priority-1) + " were found and current service priority is not 1 - Current service will be turned ON", DateTime.Now);
-                                                areSPInPastFlow = true;
+                                                areHigherPrioritiesDown = true;
                                             }
                                         }
 
-                                        if (areSPInPastFlow)
+                                        if (areHigherPrioritiesDown)
                                         {
-                                            cp = updateService("srv_status", "ON", service.srv_name);
+                                            switchRes = updateService("srv_status", "ON", service.srv_name);
 
-                                            if (cp.Trim().ToLower().Equals("error") || cp.Trim().ToLower().Equals("false"))
+                                            if (switchRes.Trim().ToLower().Equals("error") || switchRes.Trim().ToLower().Equals("false"))
                                             {
                                                 Log("checkSrvMaintenanceAndProcess", "ERROR", "Couldnt update STATUS for " + srvName + " and Down Service : " + service.srv_name, DateTime.Now);
                                             }
@@ -1259,7 +1259,7 @@ namespace torreRio
                                         }
                                     }
 
-                                    if (cp.Trim().ToLower().Equals("true"))
+                                    if (switchRes.Trim().ToLower().Equals("true"))
                                     {
                                         List<WindowsServiceDescription> servicesAfter = gettorreRioServicesDetails();
 
@@ -1896,7 +1896,7 @@ namespace torreRio
             int i;
             string sHex;
             string strUDL;
-            long lLength;
+            long lCharCode;
 
             string strHeader;
             string strPart1;
@@ -1932,8 +1932,8 @@ namespace torreRio
                     for (i = 1; i <= 153; i++)
                     {
                         sChar = strMessage.Substring(i - 1, 1);
-                        lLength = Microsoft.VisualBasic.Strings.Asc(sChar);
-                        sHex = Microsoft.VisualBasic.Conversion.Hex(lLength);
+                        lCharCode = Microsoft.VisualBasic.Strings.Asc(sChar);
+                        sHex = Microsoft.VisualBasic.Conversion.Hex(lCharCode);
                         if (sHex.Length < 2)
                         {
                             sHex = "0" + sHex;
@@ -1958,8 +1958,8 @@ namespace torreRio
                     for (i = 154; i <= lLooper; i++)
                     {
                         sChar = strMessage.Substring(i - 1, 1);
-                        lLength = Microsoft.VisualBasic.Strings.Asc(sChar);
-                        sHex = Microsoft.VisualBasic.Conversion.Hex(lLength);
+                        lCharCode = Microsoft.VisualBasic.Strings.Asc(sChar);
+                        sHex = Microsoft.VisualBasic.Conversion.Hex(lCharCode);
                         if (sHex.Length < 2)
                         {
                             sHex = "0" + sHex;
@@ -1984,8 +1984,8 @@ namespace torreRio
                     for (i = 307; i <= lLooper; i++)
                     {
                         sChar = strMessage.Substring(i - 1, 1);
-                        lLength = Microsoft.VisualBasic.Strings.Asc(sChar);
-                        sHex = Microsoft.VisualBasic.Conversion.Hex(lLength);
+                        lCharCode = Microsoft.VisualBasic.Strings.Asc(sChar);
+                        sHex = Microsoft.VisualBasic.Conversion.Hex(lCharCode);
                         if (sHex.Length < 2)
                         {
                             sHex = "0" + sHex;
@@ -2010,8 +2010,8 @@ namespace torreRio
                     for (i = 460; i <= lLooper; i++)
                     {
                         sChar = strMessage.Substring(i - 1, 1);
-                        lLength = Microsoft.VisualBasic.Strings.Asc(sChar);
-                        sHex = Microsoft.VisualBasic.Conversion.Hex(lLength);
+                        lCharCode = Microsoft.VisualBasic.Strings.Asc(sChar);
+                        sHex = Microsoft.VisualBasic.Conversion.Hex(lCharCode);
                         if (sHex.Length < 2)
                         {
                             sHex = "0" + sHex;
@@ -2036,8 +2036,8 @@ namespace torreRio
                     for (i = 613; i <= lLooper; i++)
                     {
                         sChar = strMessage.Substring(i - 1, 1);
-                        lLength = Microsoft.VisualBasic.Strings.Asc(sChar);
-                        sHex = Microsoft.VisualBasic.Conversion.Hex(lLength);
+                        lCharCode = Microsoft.VisualBasic.Strings.Asc(sChar);
+                        sHex = Microsoft.VisualBasic.Conversion.Hex(lCharCode);
                         if (sHex.Length < 2)
                         {
                             sHex = "0" + sHex;
@@ -2054,8 +2054,8 @@ namespace torreRio
                     for (i = 766; i <= strMessage.Length; i++)
                     {
                         sChar = strMessage.Substring(i - 1, 1);
-                        lLength = Microsoft.VisualBasic.Strings.Asc(sChar);
-                        sHex = Microsoft.VisualBasic.Conversion.Hex(lLength);
+                        lCharCode = Microsoft.VisualBasic.Strings.Asc(sChar);
+                        sHex = Microsoft.VisualBasic.Conversion.Hex(lCharCode);
                         if (sHex.Length < 2)
                         {
                             sHex = "0" + sHex;
@@ -2310,7 +2310,7 @@ namespace torreRio
                         headers = headers,
                         body = serializeToJSON(payRequest)
                     };
-                    PaymentResponse PRes = null;
+                    PaymentResponse payResponse = null;
 
                     bool isFinished = true;
                     int nbrOfLoops = 0;
@@ -2329,8 +2329,8 @@ namespace torreRio
                     }
                     try
                     {
-                        PRes = deserializeJSON<PaymentResponse>(api.response);
-                        if (PRes == null || string.IsNullOrEmpty(PRes.PaymentId))
+                        payResponse = deserializeJSON<PaymentResponse>(api.response);
+                        if (payResponse == null || string.IsNullOrEmpty(payResponse.PaymentId))
                         {
                             result = "Payment Initiation Empty response";
                             if (isTrace == true)
@@ -2341,14 +2341,14 @@ namespace torreRio
                         else
                         {
                             result = "Payment Initiation Completed Only";
-                            string resPush2DB = pushPaymentToDB(PRes, transaction.TranSimID.ToString());
+                            string resPush2DB = pushPaymentToDB(payResponse, transaction.TranSimID.ToString());
 
                             if (isTrace == true)
                             {
                                 Log("initiatePayment", "PushPayment", "Status : " + resPush2DB, DateTime.Now);
                             }
 
-                            string resSubmit = submitPayment(PRes.PaymentId, "1234");
+                            string resSubmit = submitPayment(payResponse.PaymentId, "1234");
 
                             if (resSubmit.Equals("success"))
                             {
@@ -2791,7 +2791,7 @@ namespace torreRio
                     api.URL = api.URL.Replace("PaymentID", PaymentId);
 
 
-                    PaymentResponse PRes =null;
+                    PaymentResponse payResponse =null;
                     bool isFinished = true;
                     int nbrOfLoops = 0;
 
@@ -2810,8 +2810,8 @@ namespace torreRio
                     }
                     try
                     {
-                        PRes = deserializeJSON<PaymentResponse>(api.response);
-                        if (PRes == null || string.IsNullOrEmpty(PRes.PaymentId))
+                        payResponse = deserializeJSON<PaymentResponse>(api.response);
+                        if (payResponse == null || string.IsNullOrEmpty(payResponse.PaymentId))
                         {
                             result = "Payment Submission Empty response";
                             if (isTrace == true)
@@ -2822,7 +2822,7 @@ namespace torreRio
                         else
                         {
                             result = "success";
-                            string updateRes = updatePaymentResponse(PRes);
+                            string updateRes = updatePaymentResponse(payResponse);
                             if (!updateRes.ToLower().Equals("true"))
                             {
                                 result = "warning";

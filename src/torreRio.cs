@@ -48,15 +48,15 @@ namespace torreRio
                 // be used to rearm the timer.
                 if (config != null && config.srv_MsTimeDelay != 0)
                 {
-                    Dictionary<string, object> tmpUnd = new Dictionary<string, object>();
+                    Dictionary<string, object> tmpConfig = new Dictionary<string, object>();
 
-                    tmpUnd.Add("srv_MsTimeDelay", config.srv_MsTimeDelay);
-                    tmpUnd.Add("srv_autoSwitch", config.srv_autoSwitch);
-                    tmpUnd.Add("scheduledTime", config.scheduledTime);
-                    tmpUnd.Add("srv_minutesToNotifyMaintenance", config.srv_minutesToNotifyMaintenance);
-                    tmpUnd.Add("ContactPhoneNumber", config.ContactPhoneNumber);
+                    tmpConfig.Add("srv_MsTimeDelay", config.srv_MsTimeDelay);
+                    tmpConfig.Add("srv_autoSwitch", config.srv_autoSwitch);
+                    tmpConfig.Add("scheduledTime", config.scheduledTime);
+                    tmpConfig.Add("srv_minutesToNotifyMaintenance", config.srv_minutesToNotifyMaintenance);
+                    tmpConfig.Add("ContactPhoneNumber", config.ContactPhoneNumber);
 
-                    Global.getInstance().setTrsfExecConfigUtilities(tmpUnd);
+                    Global.getInstance().setTrsfExecConfigUtilities(tmpConfig);
 
 
                     // Set before the rest of the run, so a run that completes without error keeps
