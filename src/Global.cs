@@ -739,7 +739,7 @@ namespace torreRio
                     bool appendError = logTextFile(eventName, eventType, description, date);
                     if (appendError == true)
                     {
-                        appendError = logTextFile(eventName, eventType, description, date);
+                        logTextFile(eventName, eventType, description, date);
                     }
                 }
             
@@ -750,7 +750,7 @@ namespace torreRio
                 bool appendError = logTextFile(eventName, eventType, description, date);
                 if (appendError == true)
                 {
-                    appendError = logTextFile(eventName, eventType, description, date);
+                    logTextFile(eventName, eventType, description, date);
                 }
             
             }
