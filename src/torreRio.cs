@@ -116,33 +116,33 @@ namespace torreRio
 
                                         if (utils != null && utils.Count != 0)
                                         {
-                                            Dictionary<string, string> tmp = new Dictionary<string, string>();
+                                            Dictionary<string, string> tmpUtils = new Dictionary<string, string>();
                                             // Every key must exist in both a test row and a
                                             // production row. A missing row makes Find return
                                             // null, and the run aborts through the catch before
                                             // any transfer is sent.
-                                            tmp.Add("astroBankApiURI", utils.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_astroBankApiURI", utils.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction == true).utilityValue);
-                                            tmp.Add("client_id", utils.Find(u => u.utilityKey.Equals("client_id") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_client_id", utils.Find(u => u.utilityKey.Equals("client_id") && u.isProduction == true).utilityValue);
-                                            tmp.Add("client_secret", utils.Find(u => u.utilityKey.Equals("client_secret") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_client_secret", utils.Find(u => u.utilityKey.Equals("client_secret") && u.isProduction == true).utilityValue);
-                                            tmp.Add("grant_type", utils.Find(u => u.utilityKey.Equals("grant_type") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_grant_type", utils.Find(u => u.utilityKey.Equals("grant_type") && u.isProduction == true).utilityValue);
-                                            tmp.Add("scope", utils.Find(u => u.utilityKey.Equals("scope") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_scope", utils.Find(u => u.utilityKey.Equals("scope") && u.isProduction == true).utilityValue);
-                                            tmp.Add("username", utils.Find(u => u.utilityKey.Equals("username") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_username", utils.Find(u => u.utilityKey.Equals("username") && u.isProduction == true).utilityValue);
-                                            tmp.Add("password", utils.Find(u => u.utilityKey.Equals("password") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_password", utils.Find(u => u.utilityKey.Equals("password") && u.isProduction == true).utilityValue);
-                                            tmp.Add("POSTToken", utils.Find(u => u.utilityKey.Equals("POSTToken") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_POSTToken", utils.Find(u => u.utilityKey.Equals("POSTToken") && u.isProduction == true).utilityValue);
-                                            tmp.Add("POSTInitiatePayment", utils.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_POSTInitiatePayment", utils.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && u.isProduction == true).utilityValue);
-                                            tmp.Add("POSTSubmitPayment", utils.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && u.isProduction == false).utilityValue);
-                                            tmp.Add("PRODUCTION_POSTSubmitPayment", utils.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("astroBankApiURI", utils.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_astroBankApiURI", utils.Find(u => u.utilityKey.Equals("astroBankApiURL") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("client_id", utils.Find(u => u.utilityKey.Equals("client_id") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_client_id", utils.Find(u => u.utilityKey.Equals("client_id") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("client_secret", utils.Find(u => u.utilityKey.Equals("client_secret") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_client_secret", utils.Find(u => u.utilityKey.Equals("client_secret") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("grant_type", utils.Find(u => u.utilityKey.Equals("grant_type") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_grant_type", utils.Find(u => u.utilityKey.Equals("grant_type") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("scope", utils.Find(u => u.utilityKey.Equals("scope") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_scope", utils.Find(u => u.utilityKey.Equals("scope") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("username", utils.Find(u => u.utilityKey.Equals("username") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_username", utils.Find(u => u.utilityKey.Equals("username") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("password", utils.Find(u => u.utilityKey.Equals("password") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_password", utils.Find(u => u.utilityKey.Equals("password") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("POSTToken", utils.Find(u => u.utilityKey.Equals("POSTToken") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_POSTToken", utils.Find(u => u.utilityKey.Equals("POSTToken") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("POSTInitiatePayment", utils.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_POSTInitiatePayment", utils.Find(u => u.utilityKey.Equals("POSTInitiatePayment") && u.isProduction == true).utilityValue);
+                                            tmpUtils.Add("POSTSubmitPayment", utils.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && u.isProduction == false).utilityValue);
+                                            tmpUtils.Add("PRODUCTION_POSTSubmitPayment", utils.Find(u => u.utilityKey.Equals("POSTSubmitPayment") && u.isProduction == true).utilityValue);
 
-                                            Global.getInstance().setUtilities(tmp);
+                                            Global.getInstance().setUtilities(tmpUtils);
 
                                             if (Global.getInstance().isTrace)
                                             {
